@@ -30,6 +30,42 @@ namespace TestApp_UDTT.Tests
             return stdout;
         }
 
+        // A journal line of 615 characters: reference, date and amount (27 characters), the six debit SCOA
+        // GUIDs, the six credit ones, and blanks for the codes.
+        static string JournalLine(string head, string[] guids) =>
+            head + string.Concat(guids.Take(6).Select(g => g.PadRight(40))) + new string(' ', 40)
+            + string.Concat(guids.Skip(6).Select(g => g.PadRight(40))) + new string(' ', 68);
+
+        static string[] NewGuids() => Enumerable.Range(0, 12).Select(_ => Guid.NewGuid().ToString()).ToArray();
+
+        [Fact]
+        public void PostsJournalThroughLedgerAndWritesBatchFigures()
+        {
+            var ledger = new LedgerServer.Server(0);
+            string[] guids = NewGuids();
+            File.WriteAllLines(Path.Combine(dir, "journal.txt"), new[]
+            {
+                JournalLine("24030007" + "20240315" + "00001234567", guids),
+                JournalLine("24030008" + "20240315" + "0000009x050", NewGuids()),
+            });
+            File.WriteAllText(Path.Combine(dir, "control.txt"),
+                $"Server=127.0.0.1,{ledger.Port};User Id=ledger;Password=ledger|journal.txt|output.txt|01");
+
+            Run("control.txt");
+
+            Assert.Equal(new[] { "Batch Status: FAILED", "Batch Number: 1", "Records Received: 4", "Records Validated: 2", "Records FAILED: 2" },
+                File.ReadAllLines(Path.Combine(dir, "output.txt")));
+            var rows = ledger.Batches[1];
+            Assert.Equal(4, rows.Count);
+            Assert.Equal(new object[] { 1L, "202403", "40", "01", "012403010007" }, rows[0].Take(5));
+            Assert.Equal(20240315, rows[0][8]);
+            Assert.Equal(guids.Take(6).Select(g => g.PadRight(40)), rows[0].Skip(9).Take(6).Cast<string>());
+            Assert.Equal(new object[] { 12345.67, 0.0 }, rows[0].Skip(25).Take(2));
+            Assert.Equal(2L, rows[1][0]);
+            Assert.Equal(guids.Skip(6).Select(g => g.PadRight(40)), rows[1].Skip(9).Take(6).Cast<string>());
+            Assert.Equal(new object[] { 0.0, 12345.67 }, rows[1].Skip(25).Take(2));
+        }
+
         [Fact]
         public void MissingControlFileIsLoggedAndNoOutputIsWritten()
         {
