@@ -297,6 +297,10 @@ namespace TestApp_UDTT
             Console.WriteLine("     --- Executing Stored Procedure");
             try
             {
+                // The output file is emptied before the connection is created, so the status lines
+                // and any error written below, one from the SqlConnection constructor included,
+                // describe only this run.
+                File.WriteAllText(chvOutfileFilePath, "");
                 using (SqlConnection conn = new SqlConnection(chvConnectionString))
                 {
                     SqlCommand cmd = conn.CreateCommand();
@@ -310,11 +314,6 @@ namespace TestApp_UDTT
                     //Assign the parameters, define the data type and size
                     Console.WriteLine("     --- Building Parameter List");
 
-                    // The output file is emptied before execution so the status lines and any
-                    // error written below describe only this run. An exception raised before this
-                    // point, such as from the SqlConnection constructor, leaves the previous run's
-                    // contents in place.
-                    File.WriteAllText(chvOutfileFilePath, "");
                     cmd.Parameters.Clear();
 
                     // A DataTable value is sent as a table-valued parameter. Its columns are

@@ -67,6 +67,21 @@ namespace TestApp_UDTT.Tests
         }
 
         [Fact]
+        public void RejectedConnectionStringReplacesPreviousOutput()
+        {
+            File.WriteAllText(Path.Combine(dir, "output.txt"), "Batch Status: SUCCESS" + Environment.NewLine);
+            File.WriteAllLines(Path.Combine(dir, "journal.txt"), new[] { JournalLine("24030007" + "20240315" + "00001234567", NewGuids()) });
+            File.WriteAllText(Path.Combine(dir, "control.txt"), "Server=127.0.0.1,14330;Bogus Key=1|journal.txt|output.txt|01");
+
+            Run("control.txt");
+
+            var lines = File.ReadAllLines(Path.Combine(dir, "output.txt"));
+            Assert.Equal(2, lines.Length);
+            Assert.Equal("ERROR TYPE: System.ArgumentException", lines[0]);
+            Assert.StartsWith("Message: ", lines[1]);
+        }
+
+        [Fact]
         public void MissingControlFileIsLoggedAndNoOutputIsWritten()
         {
             string missing = Path.Combine(dir, "missing.txt");
