@@ -178,8 +178,11 @@ namespace TestApp_UDTT
             chvJournalPath = chvJournalPath?.Trim().Trim('"');
             System.IO.File.AppendAllText(infile, "12. Add data to temp table: " + chvJournalPath + Environment.NewLine);
 
-            // The journal path is not checked first, so a missing file throws here and ends the
-            // run with no output file written.
+            // The output file is emptied before the journal is read, so the status lines and any
+            // error written below describe only this run. The journal path is not checked first, so
+            // a missing file, or a line shorter than the record, throws and ends the run with the
+            // output file left empty.
+            File.WriteAllText(chvOutfileFilePath, "");
             using (StreamReader file = new StreamReader(chvJournalPath, Encoding.ASCII))
             {
                 System.IO.File.AppendAllText(infile, "12aa. Open jnlfile: " + Environment.NewLine);
@@ -297,10 +300,6 @@ namespace TestApp_UDTT
             Console.WriteLine("     --- Executing Stored Procedure");
             try
             {
-                // The output file is emptied before the connection is created, so the status lines
-                // and any error written below, one from the SqlConnection constructor included,
-                // describe only this run.
-                File.WriteAllText(chvOutfileFilePath, "");
                 using (SqlConnection conn = new SqlConnection(chvConnectionString))
                 {
                     SqlCommand cmd = conn.CreateCommand();

@@ -67,7 +67,7 @@ namespace TestApp_UDTT.Tests
         }
 
         [Fact]
-        public void RejectedConnectionStringReplacesPreviousOutput()
+        public void FailedRunReplacesPreviousOutput()
         {
             File.WriteAllText(Path.Combine(dir, "output.txt"), "Batch Status: SUCCESS" + Environment.NewLine);
             File.WriteAllLines(Path.Combine(dir, "journal.txt"), new[] { JournalLine("24030007" + "20240315" + "00001234567", NewGuids()) });
@@ -79,6 +79,15 @@ namespace TestApp_UDTT.Tests
             Assert.Equal(2, lines.Length);
             Assert.Equal("ERROR TYPE: System.ArgumentException", lines[0]);
             Assert.StartsWith("Message: ", lines[1]);
+
+            // A journal line shorter than the record ends the run before any call; no earlier status is left.
+            File.WriteAllText(Path.Combine(dir, "output.txt"), "Batch Status: SUCCESS" + Environment.NewLine);
+            File.WriteAllText(Path.Combine(dir, "journal.txt"), "2403000720240315" + Environment.NewLine);
+            File.WriteAllText(Path.Combine(dir, "control.txt"), "Server=127.0.0.1,14330|journal.txt|output.txt|01");
+
+            Run("control.txt");
+
+            Assert.Equal("", File.ReadAllText(Path.Combine(dir, "output.txt")));
         }
 
         [Fact]
